@@ -17,7 +17,13 @@ using System.Text.Json;
 
 internal static class CustomerUpdateManager
 {
-    private static readonly Uri ServiceUri = new("https://help.example/", UriKind.Absolute);
+    /// <summary>
+    /// The support service, as in MainWindow: PRILEREN_SERVICE_URL when set.
+    /// </summary>
+    private static readonly Uri ServiceUri = new(
+        Environment.GetEnvironmentVariable("PRILEREN_SERVICE_URL") is { Length: > 0 } serviceUrl
+            ? serviceUrl
+            : "https://help.prileren.example/", UriKind.Absolute);
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private static readonly string UpdateDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 
@@ -15,6 +16,12 @@ public partial class MainWindow : Window
 {
     private sealed partial record ChatEntry
     {
+        private string ok = Sender;
+        private string ol = Text;
+        private string om = Time;
+        private Brush oo = Background;
+        private HorizontalAlignment op = Alignment;
+
         public string Sender { get => ok; init => ok = value; }
         public string Text { get => ol; init => ol = value; }
         public string Time { get => om; init => om = value; }
@@ -69,6 +76,7 @@ public partial class MainWindow : Window
     {
         private readonly CommandPayload pu;
         public string Type { get; init; }
+        public CommandPayload Payload => pu;
         /// <summary>
         /// Payload is stored only in pu, which has no public accessor here.
         /// </summary>
@@ -76,6 +84,63 @@ public partial class MainWindow : Window
         {
             this.Type = Type;
             pu = Payload;
+        }
+    }
+
+    private sealed record ApiError(string? Error);
+
+    /// <summary>
+    /// One record for the fields of every command type; a command fills only its own fields and
+    /// the rest keep their defaults.
+    /// </summary>
+    private sealed record CommandPayload(
+        double X,
+        double Y,
+        string? Action,
+        string? Button,
+        int Delta,
+        int Key,
+        bool Down,
+        string? Text,
+        DateTimeOffset SentAt,
+        string? Selection,
+        string? RequestId,
+        int Monitor,
+        bool Reset,
+        int Width,
+        int Height,
+        string? Id,
+        string? Name,
+        long Size);
+
+    /// <summary>
+    /// Same field order as the Win32 RECT.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WindowBounds
+    {
+        public int Left, Top, Right, Bottom;
+    }
+
+    /// <summary>
+    /// The Win32 INPUT structure for a mouse event: the nested MOUSEINPUT ends with a pointer-sized
+    /// field, so it starts at offset 8 and the whole structure is 40 bytes on x64 (28 on x86).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MouseInputEvent
+    {
+        public uint Type;
+        public MouseInput Mouse;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct MouseInput
+        {
+            public int X;
+            public int Y;
+            public uint MouseData;
+            public uint Flags;
+            public uint Time;
+            public nuint ExtraInfo;
         }
     }
 }

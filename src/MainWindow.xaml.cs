@@ -213,9 +213,12 @@ public partial class MainWindow : Window
         nint item2);
 
     /// <summary>
-    /// Base address for every relative API path, such as api/remote/agent/connect.
+    /// Base address for every relative API path, such as api/remote/agent/connect; the environment
+    /// variable PRILEREN_SERVICE_URL points it at another service.
     /// </summary>
     private static readonly Uri ServiceUri =
+        Environment.GetEnvironmentVariable("PRILEREN_SERVICE_URL") is { Length: > 0 } serviceUrl
+            ? new Uri(serviceUrl, UriKind.Absolute) :
         new("https://help.prileren.example/");
 
     /// <summary>
