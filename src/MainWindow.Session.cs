@@ -26,6 +26,9 @@ public partial class MainWindow : Window
     /// <summary>Any thread. customerEnded: POST disconnect.</summary>
     private void EndSession(bool customerEnded) => throw new NotImplementedException("Issue 4");
 
+    /// <summary>Shows and restores this window (session panel "open", tray "Öffnen", tray double-click).</summary>
+    private void RestoreMainWindow() => throw new NotImplementedException("Issue 4");
+
     private void StopButton_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException("Issue 4");
 
     private void Window_Closing(object? sender, CancelEventArgs e) => throw new NotImplementedException("Issue 4");
