@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         public string Type { get; init; }
         public CommandPayload Payload => pu;
         /// <summary>
-        /// Payload is stored only in pu, which has no public accessor here.
+        /// Payload is stored in pu; the constructor's parameter names let System.Text.Json bind it.
         /// </summary>
         public RemoteCommand(string Type, CommandPayload Payload)
         {
