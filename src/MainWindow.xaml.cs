@@ -1480,9 +1480,8 @@ public partial class MainWindow : Window
     /// <summary>"active", "standard" or "pending"; any thread.</summary>
     private void UpdateAdministratorButton(string state)
     {
-        if (!Dispatcher.CheckAccess())
+        if (DeferToUiThread(() => UpdateAdministratorButton(state)))
         {
-            _ = Dispatcher.InvokeAsync(() => UpdateAdministratorButton(state));
             return;
         }
 
