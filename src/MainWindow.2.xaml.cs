@@ -217,7 +217,7 @@ namespace IxnoLix.Soforthilfe
             /// Prefers the bounds reported by SessionDisplayResolution and falls back to
             /// Screen.Bounds when it returns null.
             /// </summary>
-            private static Rectangle DisplayBounds(Screen screen) =>
+            internal static Rectangle DisplayBounds(Screen screen) =>
                 SessionDisplayResolution.GetBounds(screen.DeviceName) ?? screen.Bounds;
 
             /// <summary>

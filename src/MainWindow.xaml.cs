@@ -720,12 +720,7 @@ public partial class MainWindow : Window
             var repaired = await PostDeviceAsync<DeviceConfiguration>(
                 client,
                 "api/remote/device/register",
-                new
-                {
-                    deviceId = _device.DeviceId,
-                    version = CustomerUpdateManager.CurrentVersion,
-                    machineName = Environment.MachineName
-                });
+                DeviceReport(_device.DeviceId));
             if (repaired is not { DeviceId.Length: > 0, Token.Length: > 0 })
             {
                 throw new InvalidOperationException("Ungültige Serverantwort.");
@@ -781,12 +776,7 @@ public partial class MainWindow : Window
                         heartbeat = await PostDeviceAsync<DeviceHeartbeatResponse>(
                             client,
                             "api/remote/device/heartbeat",
-                            new
-                            {
-                                deviceId,
-                                version = CustomerUpdateManager.CurrentVersion,
-                                machineName = Environment.MachineName
-                            },
+                            DeviceReport(deviceId),
                             cancellationToken);
                         // EndSession sets _sessionCancellation back to null.
                         if (!string.IsNullOrEmpty(heartbeat.PendingRequestId) && _sessionCancellation is null)
@@ -915,6 +905,16 @@ public partial class MainWindow : Window
         UnattendedAccessCheckBox.IsChecked = enabled;
         _updatingUnattendedAccess = false;
     }
+
+    /// <summary>
+    /// The body of the device heartbeat and of the registration repair.
+    /// </summary>
+    private static object DeviceReport(string deviceId) => new
+    {
+        deviceId,
+        version = CustomerUpdateManager.CurrentVersion,
+        machineName = Environment.MachineName
+    };
 
     private HttpClient CreateDeviceClient()
     {
@@ -1557,7 +1557,7 @@ public partial class MainWindow : Window
         // SendInput spreads 0..65535 over the whole virtual desktop; taken in physical pixels like
         // the encoder's area, each value aims at the middle of its pixel.
         var desk = Forms.Screen.AllScreens
-            .Select(screen => SessionDisplayResolution.GetBounds(screen.DeviceName) ?? screen.Bounds)
+            .Select(ScreenFrameEncoder.DisplayBounds)
             .Aggregate(Drawing.Rectangle.Union);
         var deskX = (int)Math.Clamp(((x - desk.Left) * 65536L + 32768) / desk.Width, 0, 65535);
         var deskY = (int)Math.Clamp(((y - desk.Top) * 65536L + 32768) / desk.Height, 0, 65535);
