@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     private static extern bool GetWindowRect(nint window, out WindowBounds bounds);
 
     [DllImport("user32.dll")]
-    private static extern bool SetWindowPos(
+    internal static extern bool SetWindowPos(
         nint window,
         nint insertAfter,
         int x,

@@ -25,10 +25,6 @@ internal sealed class RemoteCursorOverlay
     [DllImport("user32.dll")]
     private static extern int SetWindowLong(nint window, int index, int value);
 
-    [DllImport("user32.dll")]
-    private static extern bool SetWindowPos(
-        nint window, nint insertAfter, int x, int y, int width, int height, uint flags);
-
     public void MoveTo(int x, int y) => _dispatcher.InvokeAsync(() =>
     {
         if (_window is null)
@@ -62,7 +58,7 @@ internal sealed class RemoteCursorOverlay
             _window = window;
         }
         // HWND_TOPMOST; SWP_NOSIZE and SWP_NOACTIVATE.
-        SetWindowPos(new WindowInteropHelper(_window).Handle, -1, x, y, 0, 0, 0x0001 | 0x0010);
+        MainWindow.SetWindowPos(new WindowInteropHelper(_window).Handle, -1, x, y, 0, 0, 0x0001 | 0x0010);
     });
 
     public void Hide() => _dispatcher.InvokeAsync(() =>
