@@ -7,11 +7,12 @@ namespace IxnoLix.Soforthilfe.Tests;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using Xunit;
 
 public sealed class SessionDataChannelTests : IDisposable
 {
-    private static readonly byte[] One = RandomBytes(200_000), Two = RandomBytes(90_000);
+    private static readonly byte[] One = RandomNumberGenerator.GetBytes(200_000), Two = RandomNumberGenerator.GetBytes(90_000);
     private readonly string _folder = Directory.CreateTempSubdirectory("sdc-").FullName;
     private readonly HttpListener _listener = new();
     private readonly HttpClient _client;
@@ -157,12 +158,5 @@ public sealed class SessionDataChannelTests : IDisposable
                 }
             });
         }
-    }
-
-    private static byte[] RandomBytes(int length)
-    {
-        var bytes = new byte[length];
-        Random.Shared.NextBytes(bytes);
-        return bytes;
     }
 }
