@@ -57,15 +57,16 @@ public partial class ChatWindow : Window
 
     private async Task SendCurrentAsync()
     {
-        // Empty or whitespace-only input sends nothing.
+        // Empty or whitespace-only input sends nothing, and neither does a click or Enter while an
+        // earlier send is still awaited.
         var text = MessageInput.Text.Trim();
-        if (text.Length == 0)
+        if (text.Length == 0 || !SendButton.IsEnabled)
         {
             return;
         }
 
-        // The button stays disabled while the send is awaited, so a second click cannot start an
-        // overlapping send.
+        // The button stays disabled while the send is awaited, so neither a second click nor Enter
+        // can start an overlapping send.
         SendButton.IsEnabled = false;
         try
         {

@@ -804,6 +804,7 @@ public partial class MainWindow : Window
                         }
                         if (connection is not null)
                         {
+                            _client?.Dispose();
                             _client = CreateHttpClient();
                             StartSession(connection, true);
                         }
@@ -1002,15 +1003,18 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // An automatic check stays silent for a version already offered, but a manual check
-            // always asks. If 2.1.0 was declined, the next six-hourly check returns here, while a
-            // button click shows the prompt again.
+            // An automatic check only shows the status for a version already offered, but a manual
+            // check always asks. If 2.1.0 was declined, the next six-hourly check returns here, while
+            // a button click shows the prompt again.
             if (!manual &&
                 string.Equals(
                     _updateOfferedVersion,
                     manifest.Version,
                     StringComparison.OrdinalIgnoreCase))
             {
+                await Dispatcher.InvokeAsync(() =>
+                    UpdateStatusText.Text =
+                        $"Version {manifest.Version} ist verfügbar.");
                 return;
             }
             _updateOfferedVersion = manifest.Version;
@@ -1107,6 +1111,7 @@ public partial class MainWindow : Window
 
         try
         {
+            _client?.Dispose();
             _client = CreateHttpClient();
 
             var response = await _client.PostAsJsonAsync(
