@@ -284,15 +284,13 @@ public partial class MainWindow : Window
             EnableMultipleHttp2Connections = true,
             UseCookies = false
         };
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             BaseAddress = ServiceUri,
             Timeout = TimeSpan.FromSeconds(15),
             DefaultRequestVersion = HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-
-        return client;
     }
 
     private async void Window_Loaded(
@@ -1191,7 +1189,7 @@ public partial class MainWindow : Window
         UpdateAdministratorButton(IsAdministrator() ? "active" : "standard");
         // The token is captured before Task.Run, so the transport stays bound to this session's
         // source even if the field is replaced later.
-        var sessionToken = _sessionCancellation.Token;
+        var cancellationToken = _sessionCancellation.Token;
         SupportCode.IsEnabled = false;
         ConnectButton.Visibility = Visibility.Collapsed;
         StopButton.Visibility = Visibility.Visible;
@@ -1211,7 +1209,7 @@ public partial class MainWindow : Window
             () => RunPreferredTransportAsync(
                 connection,
                 displayResolution,
-                sessionToken));
+                cancellationToken));
     }
 
     // Runs the visible side of a support session in the main window: the status text, the topmost

@@ -61,7 +61,7 @@ internal sealed class SessionDisplayResolution : IDisposable
             // Each side must be 320 to 7680, and the area at most 7680×4320; 7680×4320 passes,
             // while 7680×4400 is rejected as "unsupported".
             if (width is < 320 or > 7680 || height is < 320 or > 7680
-                || (long)width * height > (long)7680 * 4320)
+                || (long)width * height > 7680 * 4320)
                 return "unsupported";
             if (!_readMode(deviceName, CurrentSettings, out var current))
                 return "failed";
